@@ -152,7 +152,7 @@ namespace Talvezo.RTD.Server
             {
                 case RtdRequestType.Market:
                     return ProcessMarketRequest(topicId, ref strings);
-                case RtdRequestType.NewOrder:
+                case RtdRequestType.Order:
                     return ProcessOrderRequest(topicId, ref strings);
                 default:
                     throw new Exception("RtdRequestType Handler not defined. RtdRequestType[ " + requestType.ToString() + " ]");

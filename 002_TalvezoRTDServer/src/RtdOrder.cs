@@ -36,7 +36,7 @@ namespace Talvezo.RTD.Server
 
         public static string GetValidRequest()
         {
-            return "=RTD( \"Zlan\",,\"Order\", \"exchange/contract_name/contract_date\", \"account\", \"side\", \"order type\", \"quantity\", \"limit/stop price[optional]\", \"limit price[for stop limit orders]\")";
+            return "=RTD( \"Zalveren\",,\"Order\", \"exchange/contract_name/contract_date\", \"account\", \"side\", \"order type\", \"quantity\", \"limit/stop price[optional]\", \"limit price[for stop limit orders]\")";
         }
 
         protected virtual void ExtractAccount(ref System.Array strings)
