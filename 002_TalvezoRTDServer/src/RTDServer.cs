@@ -78,6 +78,8 @@ namespace Talvezo.RTD.Server
             _rtdHandler = new RtdHandler();
             _rtdHandler.PriceUpdate += _feed_PriceUpdate;
             AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(CurrentDomain_AssemblyResolve);
+            // A server created after an earlier one's ServerTerminate starts the stopped log writer again.
+            Logger.Current.Start();
             Logger.Current.Log("Zalveren RTD Server Started");
         }
 
