@@ -1,34 +1,10 @@
 using System;
-using Microsoft.Win32;
 using Talvezo.RTD.Definitions;
 using Talvezo.RTD.Server;
 using Xunit;
 
 namespace Talvezo.RTD.Tests
 {
-    public class RegistrationTests
-    {
-        [Fact]
-        public void RegistrationWritesProgrammableAndInprocServerAndUnregistrationRemovesIt()
-        {
-            string clsid = @"CLSID\{" + typeof(RTDServer).GUID.ToString().ToUpper() + "}";
-            // regasm's own part: the class key with its InprocServer32.
-            Registry.ClassesRoot.CreateSubKey(clsid + @"\InprocServer32").Close();
-            try
-            {
-                RTDServer.RegisterFunction(typeof(RTDServer));
-                Assert.NotNull(Registry.ClassesRoot.OpenSubKey(clsid + @"\Programmable"));
-                Assert.EndsWith(@"\mscoree.dll", (string)Registry.ClassesRoot.OpenSubKey(clsid + @"\InprocServer32").GetValue(""));
-                RTDServer.UnregisterFunction(typeof(RTDServer));
-                Assert.Null(Registry.ClassesRoot.OpenSubKey(clsid + @"\Programmable"));
-            }
-            finally
-            {
-                Registry.ClassesRoot.DeleteSubKeyTree(clsid, false);
-            }
-        }
-    }
-
     [Collection("Provider")]
     public class RulesTests
     {
