@@ -43,8 +43,9 @@ namespace Talvezo.RTD.Definitions
 		/// </summary>
 		public void OnPriceUpdate(RtdPrice price)
 		{
-			if (_priceUpdateEvent != null)
-				_priceUpdateEvent(price);
+			RtdPriceHandler priceUpdateEvent = _priceUpdateEvent;
+			if (priceUpdateEvent != null)
+				priceUpdateEvent(price);
 		}
 
 		/// <summary>

@@ -145,7 +145,9 @@ namespace Talvezo.RTD.Server
                     try
                     {
                         // The file is opened in append mode for each batch and closed in the
-                        // finally, so it is held open only while a batch is written.
+                        // finally, so it is held open only while a batch is written. Its folder is
+                        // made first if it is missing.
+                        Directory.CreateDirectory(Path.GetDirectoryName(_filename));
                         _writer = new StreamWriter(_filename, true /* append */);
 
                         foreach (Content c in queuedBuffer)

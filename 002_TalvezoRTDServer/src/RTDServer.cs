@@ -25,9 +25,10 @@ namespace Talvezo.RTD.Server
         {
             // Marks the class as "Programmable" and points InprocServer32 at mscoree.dll so the
             // runtime hosts this managed class inside the spreadsheet process.
-            Registry.ClassesRoot.CreateSubKey(GetSubKeyName(type, "Programmable"));
+            Registry.ClassesRoot.CreateSubKey(GetSubKeyName(type, "Programmable")).Close();
             RegistryKey key = Registry.ClassesRoot.OpenSubKey(GetSubKeyName(type, "InprocServer32"), true);
             key.SetValue("", Environment.SystemDirectory + @"\mscoree.dll", RegistryValueKind.String);
+            key.Close();
         }
 
         [ComUnregisterFunction]
@@ -98,7 +99,8 @@ namespace Talvezo.RTD.Server
 
             string fullPath = System.IO.Path.Combine(exePath, refName);
 
-            System.Reflection.Assembly result = System.Reflection.Assembly.LoadFrom(fullPath);
+            // An assembly that is not in this folder is left to the runtime, e.g. satellite resources.
+            System.Reflection.Assembly result = System.IO.File.Exists(fullPath) ? System.Reflection.Assembly.LoadFrom(fullPath) : null;
 
             Logger.Current.Log("Assembly Resolution status. Name[ " + refName + " ] Looking in dir[ " + exePath + " ] Loaded[ " + (result != null).ToString() + " ]");
 
@@ -336,6 +338,7 @@ namespace Talvezo.RTD.Server
                     if (data is RtdMarket)
                         _rtdHandler.UnSubscribe(data.Instrument, (data as RtdMarket).Handler);
                 }
+                _topicToRtdDataMap.Remove(topicId);
             }
             Logger.Current.Log("Unsubscribed Topic[ " + topicId.ToString() + " ]");
         }

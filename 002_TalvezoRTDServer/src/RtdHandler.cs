@@ -44,16 +44,19 @@ namespace Talvezo.RTD.Server
         {
             List<RtdPriceHandler> list = null;
 
-            if (!_priceMap.ContainsKey(price.Instrument))
-                return;
+            lock (_mutex)
+            {
+                if (!_priceMap.ContainsKey(price.Instrument))
+                    return;
 
-            RtdPrice storedPrice = _priceMap[price.Instrument];
-            // Merging into the stored record keeps the latest value of every field, which is what
-            // a new subscriber is sent on subscribe.
-            storedPrice.Merge(price);
+                RtdPrice storedPrice = _priceMap[price.Instrument];
+                // Merging into the stored record keeps the latest value of every field, which is what
+                // a new subscriber is sent on subscribe.
+                storedPrice.Merge(price);
 
-            if (_subscriptionMap.ContainsKey(price.Instrument))
-                list = new List<RtdPriceHandler>(_subscriptionMap[price.Instrument]);
+                if (_subscriptionMap.ContainsKey(price.Instrument))
+                    list = new List<RtdPriceHandler>(_subscriptionMap[price.Instrument]);
+            }
 
             if (list != null)
                 foreach (RtdPriceHandler handler in list)
@@ -165,20 +168,22 @@ namespace Talvezo.RTD.Server
         }
 
         /// <summary>
-        /// Called outside the mutex; unlike the per-handler path, this removes every instrument at
-        /// once.
+        /// Unlike the per-handler path, this removes every instrument at once.
         /// </summary>
         public virtual void UnsubscribeAll()
         {
             if (!IsConnected)
                 throw new Exception("Not Connected");
 
-            foreach (string instrument in _subscriptionMap.Keys)
+            lock (_mutex)
             {
-                Unsubscribe(instrument);
+                foreach (string instrument in _subscriptionMap.Keys)
+                {
+                    Unsubscribe(instrument);
+                }
+                _subscriptionMap.Clear();
+                _priceMap.Clear();
             }
-            _subscriptionMap.Clear();
-            _priceMap.Clear();
         }
 
         public virtual void SendOrder(string account, string instrument, string side, string orderType, decimal price)
@@ -247,8 +252,11 @@ namespace Talvezo.RTD.Server
             {
                 Logger.Current.Log("RtdHandler. Error in disconnect.", ex);
             }
-            _subscriptionMap.Clear();
-            _priceMap.Clear();
+            lock (_mutex)
+            {
+                _subscriptionMap.Clear();
+                _priceMap.Clear();
+            }
             _rtd = null;
         }
     }
