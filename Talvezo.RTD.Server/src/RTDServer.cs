@@ -67,8 +67,8 @@ namespace Talvezo.RTD.Server
             }
         }
 
-        protected Dictionary<int, List<RtdData>> _topicToRtdDataMap = new System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<RtdData>>();
-        protected List<RtdData> _changedSet = new System.Collections.Generic.List<RtdData>();
+        protected Dictionary<int, List<RtdData>> _topicToRtdDataMap = new Dictionary<int, List<RtdData>>();
+        protected List<RtdData> _changedSet = new List<RtdData>();
         protected object _changedMutex = new object();
 
         public RTDServer()
@@ -77,7 +77,7 @@ namespace Talvezo.RTD.Server
             // server.
             IntPtr h = _ThreadControl.Handle;
             _rtdHandler = new RtdHandler();
-            _rtdHandler.PriceUpdate += _feed_PriceUpdate;
+            _rtdHandler.PriceUpdate += _rtdHandler_PriceUpdate;
             AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(CurrentDomain_AssemblyResolve);
             // A server created after an earlier one's ServerTerminate starts the stopped log writer again.
             Logger.Current.Start();
@@ -91,18 +91,18 @@ namespace Talvezo.RTD.Server
         private static System.Reflection.Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
         {
 
-            string exePath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+            string assemblyFolder = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 
             // Keeps only the name before the first comma, e.g. "Foo, Version=…" becomes "Foo.dll";
             // version and key are ignored.
             string refName = args.Name.Split(',')[0] + ".dll";
 
-            string fullPath = System.IO.Path.Combine(exePath, refName);
+            string fullPath = System.IO.Path.Combine(assemblyFolder, refName);
 
             // An assembly that is not in this folder is left to the runtime, e.g. satellite resources.
             System.Reflection.Assembly result = System.IO.File.Exists(fullPath) ? System.Reflection.Assembly.LoadFrom(fullPath) : null;
 
-            Logger.Current.Log("Assembly Resolution status. Name[ " + refName + " ] Looking in dir[ " + exePath + " ] Loaded[ " + (result != null).ToString() + " ]");
+            Logger.Current.Log("Assembly Resolution status. Name[ " + refName + " ] Looking in dir[ " + assemblyFolder + " ] Loaded[ " + (result != null).ToString() + " ]");
 
             return result;
         }
@@ -111,7 +111,7 @@ namespace Talvezo.RTD.Server
         /// Only raises a notify when called off the control's thread; the pending values themselves
         /// were queued by the cells' change handlers.
         /// </summary>
-        protected void _feed_PriceUpdate(RtdPrice price)
+        protected void _rtdHandler_PriceUpdate(RtdPrice price)
         {
             if (_ThreadControl.InvokeRequired)
             {
@@ -166,12 +166,10 @@ namespace Talvezo.RTD.Server
 
         protected virtual RtdRequestType GetRequestType(ref Array strings)
         {
-            RtdRequestType Result;
             try
             {
                 // The first argument selects the request type, matched without regard to case.
-                Result = (RtdRequestType)Enum.Parse(typeof(RtdRequestType), strings.GetValue(0).ToString(), true);
-                return Result;
+                return (RtdRequestType)Enum.Parse(typeof(RtdRequestType), strings.GetValue(0).ToString(), true);
             }
             catch (Exception e)
             {
