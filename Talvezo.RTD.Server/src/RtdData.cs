@@ -147,19 +147,19 @@ namespace Talvezo.RTD.Server
                     Value = price.AskPx;
                     break;
                 case RtdPriceField.AskQty:
-                    Value = (decimal)price.AskQty;
+                    Value = price.AskQty;
                     break;
                 case RtdPriceField.BidPx:
                     Value = price.BidPx;
                     break;
                 case RtdPriceField.BidQty:
-                    Value = (decimal)price.BidQty;
+                    Value = price.BidQty;
                     break;
                 case RtdPriceField.TradePx:
                     Value = price.TradePx;
                     break;
                 case RtdPriceField.TradeQty:
-                    Value = (decimal)price.TradeQty;
+                    Value = price.TradeQty;
                     break;
                 default:
                     break;
